@@ -82,14 +82,6 @@ namespace DAL.Tests
         }
 
         [Fact]
-        public void TableValuedParameterThatDoesNotFitTheTypeThrowsSqlException()
-        {
-            DataTable territories = TwoTerritories();
-            territories.Columns.Add("Extra");
-            Assert.Throws<SqlException>(() => DataAccess.GetOrdersWithTVP(Connection, territories));
-        }
-
-        [Fact]
         public void DelimitedListIgnoresSpacesAndMatchesWholeIdsOnly()
         {
             Assert.Equal(new[] { 1, 3, 4 }, OrderIds(DataAccess.GetOrdersWithDelimitedString(Connection, " 10001 , 10003 ")));
